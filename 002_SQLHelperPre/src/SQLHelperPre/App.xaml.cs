@@ -215,7 +215,7 @@ namespace SQLHelperPre
             }
             catch (Exception exception)
             {
-                exceptionWriter.WriteToTextFile(exception);
+                ExceptionWriter.WriteToTextFile(exception);
             }            
         }
 
