@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -43,7 +44,7 @@ namespace Backend.Tests
         public void DownloadsAllRowsOrJoinedRowsOrByTheDefaultWhereColumn()
         {
             Blob("download", "BILD_ID", "$GetAll$", "all");
-            Assert.Equal(new[] { "BILD,BILD_DATEN,BILD_ID,1", "BILD,BILD_DATEN,BILD_ID,2" }, Array.ConvertAll(Directory.GetFiles(standIn.PathOf("all")), Path.GetFileName));
+            Assert.Equal(new[] { "BILD,BILD_DATEN,BILD_ID,1", "BILD,BILD_DATEN,BILD_ID,2" }, Directory.GetFiles(standIn.PathOf("all")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
 
             standIn.Run("SQLBlobHelperForms.exe", "-download", "BILD;KAT", "BILD_DATEN", "BILD.KAT_ID;KAT.KAT_ID", "20", "join", standIn.Server, "test", "sa", "x");
             Assert.Equal(small, File.ReadAllBytes(standIn.PathOf("join", "BILD,BILD_DATEN,BILD.KAT_ID,20")));
