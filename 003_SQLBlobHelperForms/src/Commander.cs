@@ -52,7 +52,9 @@ namespace SQLBlobHelperForms
                 // the method returns null.
                 while (reader.Read())
                 {
-                    returnString = reader[columnName].ToString();
+                    // A byte[] is read as UTF-8 text; other values as their string form.
+                    object value = reader[columnName];
+                    returnString = value is byte[] ? Encoding.UTF8.GetString((byte[])value) : value.ToString();
                 }
             }
             catch (System.Exception e)

@@ -49,9 +49,9 @@ namespace SQLBlobHelperForms
                 throw new Exception("Value cannot be null!");
 
             StackTrace trace = new StackTrace(value, true);
-            // The last frame of the exception's stack trace is used, which is the method where it
+            // The first frame of the exception's stack trace is used, which is the method where it
             // was thrown. Line numbers are 0 when no symbol file is present.
-            StackFrame frame = trace.GetFrame(trace.FrameCount - 1);
+            StackFrame frame = trace.GetFrame(0);
             StringBuilder builder = new StringBuilder();
             string message = null;
             if (frame != null)

@@ -91,13 +91,14 @@ namespace SQLBlobHelperForms
                 if (String.IsNullOrEmpty(commands.TargetFile))
                     commands.TargetFile = TargetFileStandard;
 
-                // A trailing backslash is added so that GetDirectoryName treats the whole
-                // TargetFile as a directory and GetFileName returns "".
-                if (!commands.TargetFile.EndsWith("\\"))
+                // A trailing backslash is added to a TargetFile without an extension, so that
+                // GetDirectoryName treats it as a directory and the file name is empty. A TargetFile
+                // with an extension keeps its file name.
+                if (!commands.TargetFile.EndsWith("\\") && !Path.HasExtension(commands.TargetFile))
                     commands.TargetFile += "\\";
 
                 var directory = Path.GetDirectoryName(commands.TargetFile);
-                var fileName = Path.GetFileName(commands.TargetFile);
+                var fileName = Path.GetFileNameWithoutExtension(commands.TargetFile);
                 var extension = Path.GetExtension(commands.TargetFile);
 
                 if (String.IsNullOrEmpty(directory))

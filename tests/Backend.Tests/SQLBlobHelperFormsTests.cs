@@ -38,6 +38,9 @@ namespace Backend.Tests
             Assert.Equal(large, File.ReadAllBytes(standIn.PathOf("out", "BILD,BILD_DATEN,BILD_ID,1")));
             Assert.Equal(small, File.ReadAllBytes(standIn.PathOf("out", "BILD,BILD_DATEN,BILD_ID,2")));
             Assert.Equal(2, Directory.GetFiles(standIn.PathOf("out")).Length);
+
+            Blob("download", "BILD_ID", "2", "named/bild.dat");
+            Assert.Equal(small, File.ReadAllBytes(standIn.PathOf("named", "bild.dat2")));
         }
 
         [Fact]
@@ -77,7 +80,7 @@ namespace Backend.Tests
 
             Blob("upload", "BILD_ID", "1", "in");
             Assert.Equal(2, Log().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length);
-            Assert.Contains("FileNotFoundException", Log());
+            Assert.Contains("FileNotFoundException in mscorlib.dll", Log());
             Assert.Equal(large, Stored(1));
         }
     }

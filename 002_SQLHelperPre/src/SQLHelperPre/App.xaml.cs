@@ -124,12 +124,12 @@ namespace SQLHelperPre
                     commands.TargetFile = defaultFilePath;
                 }
 
-                if (!commands.TargetFile.EndsWith(@"\"))
+                if (!commands.TargetFile.EndsWith(@"\") && !Path.HasExtension(commands.TargetFile))
                 {
                     commands.TargetFile = commands.TargetFile + @"\";
                 }
                 string directoryName = Path.GetDirectoryName(commands.TargetFile);
-                string fileName = Path.GetFileName(commands.TargetFile);
+                string fileName = Path.GetFileNameWithoutExtension(commands.TargetFile);
                 string extensionName = Path.GetExtension(commands.TargetFile);
                 if (string.IsNullOrWhiteSpace(directoryName))
                 {

@@ -84,7 +84,8 @@ namespace SQLHelperPre
                 this.reader = command.ExecuteReader();
                 while (this.reader.Read())
                 {
-                    result = this.reader[columnName].ToString();
+                    object value = this.reader[columnName];
+                    result = value is byte[] ? Encoding.UTF8.GetString((byte[])value) : value.ToString();
                 }
             }
             catch (Exception exception)

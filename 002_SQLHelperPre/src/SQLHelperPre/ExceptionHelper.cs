@@ -62,7 +62,7 @@ namespace SQLHelperPre
             }
             StackTrace stackTrace = new StackTrace(value, true);
 
-            StackFrame frame = stackTrace.GetFrame(stackTrace.FrameCount - 1);
+            StackFrame frame = stackTrace.GetFrame(0);
             StringBuilder builder = new StringBuilder();
 
             string text = null; ;
