@@ -60,8 +60,7 @@ namespace PasswortHasher
         /// <returns></returns>
         public string ComputeHashAsString(byte[] inData, int iterations = 10000)
         {
-            byte[] hashString = ComputeHash(inData, iterations);
-            return BitConverter.ToString(hashString).Replace("-", "");
+            return BitConverter.ToString(ComputeHash(inData, iterations)).Replace("-", "");
         }
 
         /// <summary>
@@ -73,8 +72,7 @@ namespace PasswortHasher
         /// <returns></returns>
         public string ComputeHashAsString(byte[] inData, byte[] salt, int iterations = 10000)
         {
-            byte[] hashString = ComputeHash(inData, salt, iterations);
-            return BitConverter.ToString(hashString).Replace("-", "");
+            return BitConverter.ToString(ComputeHash(inData, salt, iterations)).Replace("-", "");
         }
 
         /// <summary>

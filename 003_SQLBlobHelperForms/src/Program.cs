@@ -110,8 +110,7 @@ namespace SQLBlobHelperForms
                 // are later appended right after the last comma.
                 if (String.IsNullOrEmpty(fileName))
                 {
-                    var filesArray = new[] { commands.TableName + ",", commands.GetColumn + ",", commands.WhereColumn + "," };
-                    fileName = string.Concat(filesArray);
+                    fileName = string.Concat(commands.TableName + ",", commands.GetColumn + ",", commands.WhereColumn + ",");
                 }
 
                 commands.TargetFile = Path.Combine(directory, fileName + extension);

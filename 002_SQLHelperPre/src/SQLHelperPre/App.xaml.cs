@@ -242,7 +242,7 @@ namespace SQLHelperPre
             {
                 if (exceptionWriter == null)
                 {
-                    exceptionWriter = new ExceptionHelper((Environment.CurrentDirectory + "\\" + LOGFILENAME), true);
+                    exceptionWriter = new ExceptionHelper(Environment.CurrentDirectory + "\\" + LOGFILENAME, true);
                     exceptionWriter.ShutdownAction = () =>
                     {
                         Environment.Exit(0);

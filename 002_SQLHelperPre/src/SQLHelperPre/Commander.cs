@@ -45,7 +45,7 @@ namespace SQLHelperPre
 
             try
             {
-                string sqlString = "SELECT " + @column + " FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME=@TableName";
+                string sqlString = "SELECT " + column + " FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME=@TableName";
                 SqlCommand command = new SqlCommand(sqlString, this.connection);
                 command.Parameters.AddWithValue("@TableName", tableName);
                 this.reader = command.ExecuteReader();
@@ -167,7 +167,7 @@ namespace SQLHelperPre
                 this.reader = this.command.ExecuteReader();
                 while (this.reader.Read())
                 {
-                    this.currentData.Add((int)this.reader[0], (byte[])(this.reader[1] as byte[]));
+                    this.currentData.Add((int)this.reader[0], this.reader[1] as byte[]);
                     this.lastNR++;
                 }
                 this.reader.Close();
@@ -219,12 +219,11 @@ namespace SQLHelperPre
             {
                 foreach (var item in currentData)
                 {
-                    byte[] bytes = (byte[])(item.Value as byte[]);
-                    if ((bytes != null) && (bytes.Length > 0))
+                    if ((item.Value != null) && (item.Value.Length > 0))
                     {
                         path = currentCommands.TargetFile + item.Key.ToString();
 
-                        File.WriteAllBytes(path, bytes);
+                        File.WriteAllBytes(path, item.Value);
                     }
                 }
             }

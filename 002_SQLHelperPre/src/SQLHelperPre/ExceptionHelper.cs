@@ -65,7 +65,7 @@ namespace SQLHelperPre
             StackFrame frame = stackTrace.GetFrame(0);
             StringBuilder builder = new StringBuilder();
 
-            string text = null; ;
+            string text = null;
             if (frame != null)
             {
                 builder.Append(DateTime.Now.ToString() + " - ");
