@@ -30,11 +30,11 @@ namespace PasswortHasher
                 {
                     //-- Passwort-Hash wird berechnet:
                     sqlConnection.Open();
-                    CryptoModule crypo = new CryptoModule(CryptoModule.AlgorithmSize.SHA256);
+                    CryptoModule crypto = new CryptoModule(CryptoModule.AlgorithmSize.SHA256);
                     int iterations = 10000;
                     byte[] inputByte = System.Text.Encoding.UTF8.GetBytes(args[1]);
                     byte[] salt = System.Text.Encoding.UTF8.GetBytes("SaltText");
-                    string hashedText = crypo.ComputeHashAsString(inputByte, salt, iterations);
+                    string hashedText = crypto.ComputeHashAsString(inputByte, salt, iterations);
 
                     //-- Passwort-Hash wird eingetragen:
                     string query = "UPDATE MA SET MA_PASSWORT_WEB = @hash WHERE MA_ID = @id";
